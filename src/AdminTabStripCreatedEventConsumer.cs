@@ -1,8 +1,8 @@
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Infrastructure;
-using Nop.Core.Plugins;
 using Nop.Services.Configuration;
 using Nop.Services.Events;
 using Nop.Services.Localization;
@@ -15,9 +15,9 @@ using static MelveVo.Plugin.Misc.ShippingEasyCom.PluginLog;
 
 namespace MelveVo.Plugin.Misc.ShippingEasyCom
 {
-    public class AdminTabStripCreatedEventConsumer: IConsumer<AdminTabStripCreated>
+    public class AdminTabStripCreatedEventConsumer: IConsumer<AdminTabStripCreatedEvent>
     {
-        public void HandleEvent(AdminTabStripCreated eventMessage)
+        public async Task HandleEventAsync(AdminTabStripCreatedEvent eventMessage)
         {
             if (eventMessage?.Helper == null)
                 return;
@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
             if (!eventMessage.TabStripName.Equals(nameof(OrderModel)))
                 return;
 
-            var pluginDescriptor = EngineContext.Current.Resolve<IPluginFinder>().GetPluginDescriptorBySystemName(SystemName, LoadPluginsMode.InstalledOnly);
+            var pluginDescriptor = await EngineContext.Current.Resolve<IPluginService>().GetPluginDescriptorBySystemNameAsync<IPlugin>(SystemName, LoadPluginsMode.InstalledOnly);
             if (pluginDescriptor == null || !pluginDescriptor.Installed)
                 return;
 
@@ -37,11 +37,11 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
             if (id == 0)
                 return;
 
-            var order = EngineContext.Current.Resolve<IOrderService>().GetOrderById(id);
-            if (order == null || order.PickUpInStore)
+            var order = await EngineContext.Current.Resolve<IOrderService>().GetOrderByIdAsync(id);
+            if (order == null || order.PickupInStore)
                 return;
 
-            var settings = EngineContext.Current.Resolve<ISettingService>().LoadSetting<ShippingEasySettings>(order.StoreId);
+            var settings = await EngineContext.Current.Resolve<ISettingService>().LoadSettingAsync<ShippingEasySettings>(order.StoreId);
             if (!settings.Enabled)
                 return;
 
@@ -51,8 +51,8 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
             var tabName = nameof(OrderModel);
             var html = $@"<script>
                             $(document).ready(function () {{
-                                $('<li class=\'nav-item\'><a class=\'nav-link\' data-tab-name=\'{tabId}\' data-toggle=\'tab\' href=\'#{tabId}\'> {localizationService.GetResource("Admin.MelveVo.Plugin.Misc.ShippingEasyCom")}</a></li>').appendTo('#{tabName} ul.nav.nav-tabs');
-                                $('<div role=\'tabpanel\' class=\'tab-pane product-edit-plugin-panel\' id=\'{tabId}\'>{eventMessage.Helper.Partial("ShippingEasyCom/ShippingEasyComEventHandle", model).RenderHtmlContent().Replace("<style>", "<div style='display: none !important;'>")}</div>').appendTo('#{tabName} div.tab-content');
+                                $('<li class=\'nav-item\'><a class=\'nav-link\' data-tab-name=\'{tabId}\' data-toggle=\'tab\' href=\'#{tabId}\'> {await localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Misc.ShippingEasyCom")}</a></li>').appendTo('#{tabName} ul.nav.nav-tabs');
+                                $('<div role=\'tabpanel\' class=\'tab-pane product-edit-plugin-panel\' id=\'{tabId}\'>{(await eventMessage.Helper.PartialAsync("ShippingEasyCom/ShippingEasyComEventHandle", model)).RenderHtmlContent().Replace("<style>", "<div style='display: none !important;'>")}</div>').appendTo('#{tabName} div.tab-content');
                             }});
                         </script>";
 

@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
                 return;
             }
 
-            if (await _genericAttributeService.GetAttributeAsync<bool>(order, "ShippingEasyOrder"))
+            if (await _genericAttributeService.GetAttributeAsync<bool>(order, ShippingEasyDefaults.ORDER_UPLOADED))
             {
                 return;
             }
@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
 
             if (settings.SendOrderMethod == MethodUploadAdjustment.OnSchedule)
             {
-                await _genericAttributeService.SaveAttributeAsync(order, "shippingeasyorderpaid", true);
+                await _genericAttributeService.SaveAttributeAsync(order, ShippingEasyDefaults.ORDER_ATTRIBUTE_NAME, true);
                 return;
             }
 
@@ -88,7 +88,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
 
             if (settings.SendOrderMethod == MethodUploadAdjustment.OnSchedule)
             {
-                await _genericAttributeService.SaveAttributeAsync(order, "shippingeasyordercancen", true);
+                await _genericAttributeService.SaveAttributeAsync(order, ShippingEasyDefaults.ORDER_ATTRIBUTE_NAME, true);
                 return;
             }
 

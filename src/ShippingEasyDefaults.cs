@@ -15,6 +15,13 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
         public const string ORDER_UPLOADED = $"{AttributeName}.Uploaded";
     }
 
+    public static class ShippingMethodNameKeyWord
+    {
+        public const string USPS = "USPS";
+        public const string Fedex = "Fedex";
+        public const string Freight = "Freight";
+    }
+
     public enum MethodUploadAdjustment
     {
         Manually = 0,

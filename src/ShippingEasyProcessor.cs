@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.ShippingEasyCom.Components;
 using Nop.Core;
-using Nop.Core.Caching;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Infrastructure;
@@ -16,7 +15,6 @@ using Nop.Services.ScheduleTasks;
 using Nop.Services.Security;
 using Nop.Web.Framework.Infrastructure;
 using ShippingEasy;
-using ShippingEasy.Models.Authentication;
 
 namespace MelveVo.Plugin.Misc.ShippingEasyCom
 {
@@ -47,7 +45,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
         /// </summary>
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}Admin/ShippingEasy/Configure";
+            return $"{_webHelper.GetStoreLocation()}Admin/ShippingEasySettings/Configure";
         }
 
         /// <summary>
@@ -81,13 +79,13 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
             }
 
             var scheduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
-            if (await scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.ShippingEasyCom.ShippingEasyTask") == null)
+            if (await scheduleTaskService.GetTaskByTypeAsync(ShippingEasyDefaults.TaskType) == null)
             {
                 await scheduleTaskService.InsertTaskAsync(new ScheduleTask
                 {
                     Name = "Shipping Easy Task",
                     Seconds = 3600, // 60min
-                    Type = "MelveVo.Plugin.Misc.ShippingEasyCom.ShippingEasyTask",
+                    Type = ShippingEasyDefaults.TaskType,
                     Enabled = true,
                     StopOnError = false
                 });
@@ -111,7 +109,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
 
             //schedule task
             var scheduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
-            var task = await scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.ShippingEasyCom.ShippingEasyTask");
+            var task = await scheduleTaskService.GetTaskByTypeAsync(ShippingEasyDefaults.TaskType);
             if (task != null)
             {
                 await scheduleTaskService.DeleteTaskAsync(task);
@@ -138,13 +136,13 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
             var task = await scheduleTaskService.GetTaskByTypeAsync("Plugin.Misc.ShippingEasy.ShippingEasyTask");
             if (task != null)
             {
-                var taskOld = await scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.ShippingEasyCom.ShippingEasyTask");
+                var taskOld = await scheduleTaskService.GetTaskByTypeAsync(ShippingEasyDefaults.TaskType);
                 if (taskOld != null)
                 {
                     await scheduleTaskService.DeleteTaskAsync(task);
                     return;
                 }
-                task.Type = "MelveVo.Plugin.Misc.ShippingEasyCom.ShippingEasyTask";
+                task.Type = ShippingEasyDefaults.TaskType;
                 await scheduleTaskService.UpdateTaskAsync(task);
             }
 

@@ -1,7 +1,5 @@
 using System;
 using Nop.Core.Configuration;
-using ShippingEasy.Models;
-using ShippingEasy.Models.Authentication;
 
 namespace MelveVo.Plugin.Misc.ShippingEasyCom
 {

@@ -1,7 +1,6 @@
 using Nop.Core.Infrastructure;
-using Nop.Core.Plugins;
 using Nop.Services.Plugins;
-using Nop.Services.Tasks;
+using Nop.Services.ScheduleTasks;
 using static MelveVo.Plugin.Misc.ShippingEasyCom.PluginLog;
 
 namespace MelveVo.Plugin.Misc.ShippingEasyCom
@@ -10,15 +9,18 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
     {
         public void Execute()
         {
-            var pluginDescriptor = EngineContext.Current.Resolve<IPluginFinder>().GetPluginDescriptorBySystemName(SystemName, LoadPluginsMode.InstalledOnly);
+            var pluginDescriptor = EngineContext.Current.Resolve<IPluginService>().GetPluginDescriptorBySystemNameAsync<IPlugin>(SystemName, LoadPluginsMode.InstalledOnly).Result;
             if (pluginDescriptor == null || !pluginDescriptor.Installed)
                 return;
             var scheduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
-            var scheduleTask = scheduleTaskService.GetTaskByType(TaskType);
-            if (scheduleTask != null)
+            foreach (var oldType in new[] { ShippingEasyDefaults.OldTaskType, "MelveVo.Plugin.Misc.ShippingEasyCom.Services.ShippingEasyTask", "MelveVo.Plugin.Misc.ShippingEasyCom.ShippingEasyTask" })
             {
-                scheduleTask.Type = "MelveVo.Plugin.Misc.ShippingEasyCom.Services.ShippingEasyTask";
-                scheduleTaskService.UpdateTask(scheduleTask);
+                var scheduleTask = scheduleTaskService.GetTaskByTypeAsync(oldType).Result;
+                if (scheduleTask != null)
+                {
+                    scheduleTask.Type = ShippingEasyDefaults.TaskType;
+                    scheduleTaskService.UpdateTaskAsync(scheduleTask).Wait();
+                }
             }
 
         }

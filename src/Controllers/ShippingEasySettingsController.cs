@@ -169,7 +169,7 @@ public class ShippingEasySettingsController : BasePluginController
         }
         model.showDebugInfo = shippingEasySettings.showDebugInfo;
         model.SerialNumber = shippingEasySettings.SerialNumber;
-        model.IPNHandler = "Plugins/ZENDATRAShippingEasy/IPNHandler";
+        model.IPNHandler = _webHelper.GetStoreLocation().TrimEnd('/') + Url.RouteUrl("ShippingEasyCom.IPNHandler");
         if (model.ActiveStoreScopeConfiguration > 0)
         {
             model.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(shippingEasySettings, x => x.Enabled, model.ActiveStoreScopeConfiguration);
@@ -187,7 +187,7 @@ public class ShippingEasySettingsController : BasePluginController
         model.IsRegisted = _plugin.IsRegisted;
         model.StoreUrl = _plugin.StoreUrl;
         await NotificationNotificationRegisted();
-        return View(GetavaliableStores("Shipping Easy"), model);
+        return View("~/Plugins/MelveVo.Plugin.Misc.ShippingEasyCom/Views/Configure.cshtml", model);
     }
 
     [HttpPost]
@@ -372,9 +372,9 @@ public class ShippingEasySettingsController : BasePluginController
         try
         {
 
-            var task = await _scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.ShippingEasyCom.Services.DownloadShipmentTask");
+            var task = await _scheduleTaskService.GetTaskByTypeAsync(ShippingEasyDefaults.TaskType);
             if (task == null)
-                throw new Exception(   "Task type Services.DownloadShipmentTask was not found");
+                throw new Exception($"Task type {ShippingEasyDefaults.TaskType} was not found");
 
             await _taskRunner.ExecuteAsync(task, true, true, false);
 

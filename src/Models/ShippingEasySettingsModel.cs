@@ -5,7 +5,7 @@ using Nop.Web.Framework.Mvc.ModelBinding;
 
 namespace MelveVo.Plugin.Misc.ShippingEasyCom.Models
 {
-    public class ShippingEasySettingsModel : BaseNopModel, ISettingsModel
+    public record ShippingEasySettingsModel : BaseNopModel, ISettingsModel
     {
 
         public ShippingEasySettingsModel()

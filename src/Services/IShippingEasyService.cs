@@ -5,9 +5,9 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
 {
     public interface IShippingEasyService
     {
-        Task<(bool, string)> SendOrderAsync(Order order);
+        Task<(bool success, string error)> SendOrderAsync(Order order);
 
-        Task<(bool, string)> CancelOrderAsync(Order order);
+        Task<(bool success, string error)> CancelOrderAsync(Order order);
 
         Task ShipmentNotificationAsync(string answer);
 

@@ -25,10 +25,10 @@ using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Shipping;
 using Nop.Services.Stores;
-using Nop.Core.Domain.Messages;
 using Nop.Services.Logging;
 
 using MelveVo.Plugin.Misc.ShippingEasyCom.Extensions;
+using Order = Nop.Core.Domain.Orders.Order;
 
 namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
 {
@@ -312,7 +312,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
         /// <summary>
         /// 发送订单
         /// </summary>
-        public virtual async Task<(bool, string)> SendOrderAsync(Order order)
+        public virtual async Task<(bool success, string error)> SendOrderAsync(Order order)
         {
             var error = "";
 
@@ -323,7 +323,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             }
 
 
-            var sync = await _genericAttributeService.GetAttributeAsync<bool>(order, ShippingEasySettingsDefaults.xMLSyncedKey);
+            var sync = await _genericAttributeService.GetAttributeAsync<bool>(order, ShippingEasyDefaults.ORDER_UPLOADED);
             if (sync == true)
             {
                 return (false, "订单已经提交过。");
@@ -390,7 +390,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             if (string.IsNullOrEmpty(baseUrl)) baseUrl = null;
 
             var isWeightResolved = true;
-            var poundWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync("lb");
+            var poundWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync(ounceKeyWord);
             if (poundWeight == null)
             {
                 isWeightResolved = false;
@@ -610,7 +610,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
 
                 if (response.Success)
                 {
-                    await _genericAttributeService.SaveAttributeAsync<bool>(order, ShippingEasySettingsDefaults.xMLSyncedKey, true);
+                    await _genericAttributeService.SaveAttributeAsync<bool>(order, ShippingEasyDefaults.ORDER_UPLOADED, true);
                 }
                 else
                 {
@@ -652,7 +652,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             return (bRet, error);
         }
 
-        public virtual async Task<(bool, string)> CancelOrderAsync(Order order)
+        public virtual async Task<(bool success, string error)> CancelOrderAsync(Order order)
         {
             var error = "";
 
@@ -1151,7 +1151,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             }
 
 
-            var lastTimeUpdatedOrders = await _genericAttributeService.GetAttributesForKeyAsync("Order", ShippingEasySettingsDefaults.LastTimeUpdatedOrderAttributeName);
+            var lastTimeUpdatedOrders = await _genericAttributeService.GetAttributesForKeyAsync("Order", ShippingEasyDefaults.ORDER_ATTRIBUTE_NAME);
             foreach (var lastTimeUpdatedOrder in lastTimeUpdatedOrders)
             {
                 if (this._showDebugInfo == true)
