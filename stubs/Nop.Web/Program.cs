@@ -27,7 +27,8 @@ namespace Nop.Web
         // the data file: setting "DataFile" (e.g. --DataFile path), by default App_Data/data.json under the content root
         public static WebApplication Build(string[] args)
         {
-            var builder = WebApplication.CreateBuilder(args);
+            //the application is this assembly, also when tests start it
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(Program).Assembly.GetName().Name });
             var contentRoot = builder.Environment.ContentRootPath;
             var dataFile = Path.Combine(contentRoot, builder.Configuration["DataFile"] ?? Path.Combine("App_Data", "data.json"));
             var plugins = builder.Services.AddNopServices(builder.Configuration, contentRoot, dataFile);
