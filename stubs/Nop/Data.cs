@@ -12,6 +12,7 @@ using Nop.Core;
 using Nop.Core.Domain.Configuration;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
 
 namespace Nop.Data
@@ -46,6 +47,7 @@ namespace Nop.Data
             var pound = new MeasureWeight { Name = "lb(s)", SystemKeyword = "lb", Ratio = 1 };
             Insert(pound, new MeasureWeight { Name = "ounce(s)", SystemKeyword = "ounce", Ratio = 16 });
             Insert(new Setting { Name = "measuresettings.baseweightid", Value = pound.Id.ToString() });
+            Insert(new LocaleStringResource { LanguageId = 1, ResourceName = "Admin.Plugins.Saved", ResourceValue = "The plugin has been saved." });
         }
 
         // copies: changes count only once passed to Update

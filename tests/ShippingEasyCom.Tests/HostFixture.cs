@@ -16,6 +16,7 @@ using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Plugins;
+using Nop.Services.ScheduleTasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -84,6 +85,16 @@ namespace ShippingEasyCom.Tests
                 return;
             var answer = await Client.PostAsync($"/Admin/Plugin/{(installed ? "Install" : "Uninstall")}?systemName={PluginLog.SystemName}", null);
             answer.EnsureSuccessStatusCode();
+            //the tests run the sync themselves: the host's runner waits the task's period
+            if (installed)
+                await InScopeAsync(async sp =>
+                {
+                    var taskService = sp.GetRequiredService<IScheduleTaskService>();
+                    var task = await taskService.GetTaskByTypeAsync(ShippingEasyDefaults.TaskType);
+                    task.LastStartUtc = DateTime.UtcNow;
+                    await taskService.UpdateTaskAsync(task);
+                    return task;
+                });
         }
 
         public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
