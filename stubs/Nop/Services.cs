@@ -90,7 +90,6 @@ namespace Nop.Services.Common
         Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
         Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
         Task DeleteAttributesAsync(IList<GenericAttribute> attributes);
-        Task<IList<GenericAttribute>> GetAttributesForEntityAsync(int entityId, string keyGroup);
     }
 
     public interface IPdfService;
@@ -109,7 +108,6 @@ namespace Nop.Services.Configuration
         Task DeleteSettingAsync<T>() where T : ISettings, new();
         Task DeleteSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
         Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false);
-        Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true);
         Task ClearCacheAsync();
     }
 }
@@ -146,7 +144,6 @@ namespace Nop.Services.Localization
         Task<string> GetResourceAsync(string resourceKey);
         Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct;
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
-        Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
         Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null);
     }
 
@@ -520,7 +517,6 @@ namespace Nop.Services
             return Task.FromResult(setting == null ? defaultValue : ValueText.To(setting.Value, defaultValue));
         }
 
-        public Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true) => Set(new[] { (key, (object)value) }, storeId);
         public Task ClearCacheAsync() => Task.CompletedTask;
 
         private async Task Set(IEnumerable<(string Key, object Value)> values, int storeId)
@@ -569,9 +565,6 @@ namespace Nop.Services
 
         public Task DeleteAttributesAsync(IList<GenericAttribute> attributes) => db.Delete(attributes);
 
-        public Task<IList<GenericAttribute>> GetAttributesForEntityAsync(int entityId, string keyGroup) =>
-            Task.FromResult<IList<GenericAttribute>>(db.List<GenericAttribute>().Where(a => a.EntityId == entityId && a.KeyGroup == keyGroup).ToList());
-
         private GenericAttribute Find(BaseEntity entity, string key, int storeId) => db.List<GenericAttribute>().FirstOrDefault(a =>
             a.EntityId == entity.Id && a.KeyGroup == entity.GetType().Name && a.StoreId == storeId && string.Equals(a.Key, key, StringComparison.OrdinalIgnoreCase));
     }
@@ -601,14 +594,8 @@ namespace Nop.Services
             await db.Update(changed.Where(r => r.Id != 0).ToArray());
         }
 
-        public Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null) =>
-            Delete(r => (r.ResourceName ?? "").StartsWith(resourceNamePrefix, StringComparison.OrdinalIgnoreCase), languageId);
-
         public Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null) =>
-            Delete(r => resourceNames.Contains(r.ResourceName, StringComparer.OrdinalIgnoreCase), languageId);
-
-        private Task Delete(Func<LocaleStringResource, bool> match, int? languageId) =>
-            db.Delete(db.List<LocaleStringResource>().Where(r => (languageId == null || r.LanguageId == languageId) && match(r)));
+            db.Delete(db.List<LocaleStringResource>().Where(r => (languageId == null || r.LanguageId == languageId) && resourceNames.Contains(r.ResourceName, StringComparer.OrdinalIgnoreCase)));
 
         private static LocaleStringResource Find(List<LocaleStringResource> all, string key, int languageId) =>
             all.FirstOrDefault(r => r.LanguageId == languageId && string.Equals(r.ResourceName?.Trim(), key?.Trim(), StringComparison.OrdinalIgnoreCase));
