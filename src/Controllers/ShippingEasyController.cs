@@ -107,8 +107,8 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Controllers
                 {
                     if (IsDebugShowInfo)
                     {
-                        var queryparams = Regex.Matches(queryString, @"([^=]+)=((['""])(.+?)\3|([^& ]+))")
-                        .Cast<Match>().ToDictionary(x => x.Groups[1].Value, x => x.Groups[3].Value);
+                        var queryparams = Regex.Matches(queryString, @"([^=&]+)=((['""])(.+?)\3|([^& ]+))")
+                        .Cast<Match>().GroupBy(x => x.Groups[1].Value).ToDictionary(g => g.Key, g => g.Last().Groups[4].Success ? g.Last().Groups[4].Value : g.Last().Groups[5].Value);
 
                         StringBuilder sbDebug = new StringBuilder();
                         sbDebug.AppendLine("--------------------------------");

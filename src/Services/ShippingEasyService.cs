@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -737,9 +738,10 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                     return;
                 }
 
-                var shippingeasyOrder = shipmentCallBack.Shipment.Orders.FirstOrDefault();
-
-                await AddDeliveryNodeAsync(shippingeasyOrder);
+                foreach (var shippingeasyOrder in shipmentCallBack.Shipment.Orders)
+                {
+                    await AddDeliveryNodeAsync(shippingeasyOrder);
+                }
             }
             catch (JsonException ex)
             {
@@ -830,13 +832,14 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                 return;
             }
 
-            var trackNumber = shipment.tracking_number.Trim();
             var existingShipments = await _shipmentService.GetShipmentsByOrderIdAsync(order.Id);
-            var countSameShipments = existingShipments.Where(s => (s.TrackingNumber ?? "").Trim().Equals(trackNumber, StringComparison.InvariantCultureIgnoreCase)).Count();
-            if (countSameShipments > 0)
+            shipment = shippingeasyOrder.Shipments.FirstOrDefault(n => !string.IsNullOrWhiteSpace(n?.tracking_number)
+                && !existingShipments.Any(s => (s.TrackingNumber ?? "").Trim().Equals(n.tracking_number.Trim(), StringComparison.InvariantCultureIgnoreCase)));
+            if (shipment == null)
             {
                 return;
             }
+            var trackNumber = shipment.tracking_number.Trim();
 
             if (this._showDebugInfo == true)
             {
@@ -1152,6 +1155,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
 
 
             var lastTimeUpdatedOrders = await _genericAttributeService.GetAttributesForKeyAsync("Order", ShippingEasyDefaults.ORDER_ATTRIBUTE_NAME);
+            var failedOrders = new List<GenericAttribute>();
             foreach (var lastTimeUpdatedOrder in lastTimeUpdatedOrders)
             {
                 if (this._showDebugInfo == true)
@@ -1162,17 +1166,25 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                 var order = await _orderService.GetOrderByIdAsync(lastTimeUpdatedOrder.EntityId);
                 if (order != null && !order.Deleted && (!order.PickupInStore) && order.BillingAddressId != 0 && (order.ShippingAddressId != null && order.ShippingAddressId != 0) && await _orderService.HasItemsToAddToShipmentAsync(order))
                 {
+                    //an uploaded order that ShippingEasy fails to cancel, or an order it fails to take, stays queued for the next run
+                    var uploaded = await _genericAttributeService.GetAttributeAsync<bool>(order, ShippingEasyDefaults.ORDER_UPLOADED);
                     if (order.OrderStatus == OrderStatus.Cancelled)
                     {
-                        await CancelOrderAsync(order);
+                        if (!string.IsNullOrEmpty((await CancelOrderAsync(order)).error) && uploaded)
+                        {
+                            failedOrders.Add(lastTimeUpdatedOrder);
+                        }
                     }
                     else
                     {
-                        await SendOrderAsync(order);
+                        if (!string.IsNullOrEmpty((await SendOrderAsync(order)).error) && !uploaded)
+                        {
+                            failedOrders.Add(lastTimeUpdatedOrder);
+                        }
                     }
                 }
             }
-            await _genericAttributeService.DeleteAttributesAsync(lastTimeUpdatedOrders);
+            await _genericAttributeService.DeleteAttributesAsync(lastTimeUpdatedOrders.Except(failedOrders).ToList());
         }
 
         #endregion
