@@ -58,11 +58,11 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Controllers
                     // Read the stream to a string
                     requestBody = await reader.ReadToEndAsync();
                 }
-                string queryString = (string)Request.QueryString.ToString();
+                string queryString = Request.QueryString.ToString();
 
                 string _apiSecret = _ShippingEasySettings.ApiSecret;
                 string httpMethod = Request.Method;
-                string path = (string)Request.Path;
+                string path = Request.Path;
 
                 if (IsDebugShowInfo)
                 {

@@ -426,14 +426,14 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                     PhoneNumber = shippingAddress.PhoneNumber,
                     PostalCode = shippingAddress.ZipPostalCode,
                     ShippingMethod = order.ShippingMethod,
-                    BaseCost = (decimal?)order.OrderSubtotalExclTax,
-                    CostTax = (decimal?)order.OrderTax,
-                    CostExcludingTax = (decimal?)order.OrderSubtotalExclTax,
-                    CostIncludingTax = (decimal?)order.OrderSubtotalInclTax,
-                    BaseHandlingCost = (decimal?)order.PaymentMethodAdditionalFeeExclTax,
-                    HandlingCostExcludingTax = (decimal?)order.PaymentMethodAdditionalFeeExclTax,
-                    HandlingCostIncludingTax = (decimal?)order.PaymentMethodAdditionalFeeInclTax,
-                    HandlingCostTax = (decimal?)(order.PaymentMethodAdditionalFeeInclTax - order.PaymentMethodAdditionalFeeExclTax),
+                    BaseCost = order.OrderSubtotalExclTax,
+                    CostTax = order.OrderTax,
+                    CostExcludingTax = order.OrderSubtotalExclTax,
+                    CostIncludingTax = order.OrderSubtotalInclTax,
+                    BaseHandlingCost = order.PaymentMethodAdditionalFeeExclTax,
+                    HandlingCostExcludingTax = order.PaymentMethodAdditionalFeeExclTax,
+                    HandlingCostIncludingTax = order.PaymentMethodAdditionalFeeInclTax,
+                    HandlingCostTax = order.PaymentMethodAdditionalFeeInclTax - order.PaymentMethodAdditionalFeeExclTax,
                     ItemsTotal = orderItems.Count,
                     ItemsShipped = orderItems.Count
                 });
@@ -463,7 +463,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                     {
                         if (orderItem.ItemWeight != null)
                         {
-                            totalWeight =  (decimal?)Math.Ceiling((orderItem.ItemWeight.Value / primaryWeight.Ratio) * poundWeight.Ratio);
+                            totalWeight = Math.Ceiling((orderItem.ItemWeight.Value / primaryWeight.Ratio) * poundWeight.Ratio);
                         }
                     }
 
@@ -485,12 +485,12 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                     {
                         ExtLineItemId = orderItem.Id.ToString(),
                         ExtProductId = orderItem.ProductId.ToString(),
-                        PriceExcludingTax = (decimal?)orderItem.UnitPriceExclTax,
+                        PriceExcludingTax = orderItem.UnitPriceExclTax,
                         ItemName = product.Name,
                         Quantity = orderItem.Quantity,
                         Sku = sku,
-                        TotalExcludingTax = (decimal?)orderItem.PriceExclTax,
-                        UnitPrice = (decimal?)orderItem.PriceInclTax,
+                        TotalExcludingTax = orderItem.PriceExclTax,
+                        UnitPrice = orderItem.PriceInclTax,
                         WeightInOunces = totalWeight
                     };
 
@@ -574,21 +574,21 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                 shippingEasyOrder.BillingPostalCode = billingAddress.ZipPostalCode;
                 shippingEasyOrder.BillingState = (await _stateProvinceService.GetStateProvinceByAddressAsync(billingAddress))?.Abbreviation;
 
-                shippingEasyOrder.DiscountAmount = (decimal?)order.OrderDiscount;
-                shippingEasyOrder.ShippingCostExcludingTax = (decimal?)order.OrderShippingExclTax;
-                shippingEasyOrder.ShippingCostIncludingTax = (decimal?)order.OrderShippingInclTax;
-                shippingEasyOrder.SubtotalExcludingTax = (decimal?)order.OrderSubtotalExclTax;
-                shippingEasyOrder.SubtotalIncludingTax = (decimal?)order.OrderSubtotalInclTax;
-                shippingEasyOrder.SubtotalTax = (decimal?)(order.OrderSubtotalInclTax - order.OrderSubtotalExclTax);
-                shippingEasyOrder.TotalTax = (decimal?)order.OrderTax;
-                shippingEasyOrder.TotalExcludingTax = (decimal?)(order.OrderTotal - order.OrderTax);
-                shippingEasyOrder.TotalIncludingTax = (decimal?)order.OrderTotal;
-                shippingEasyOrder.BaseShippingCost = (decimal?)order.OrderShippingExclTax;
-                shippingEasyOrder.ShippingCostTax = (decimal?)(order.OrderShippingInclTax - order.OrderShippingExclTax);
-                shippingEasyOrder.BaseHandlingCost = (decimal?)order.PaymentMethodAdditionalFeeExclTax;
-                shippingEasyOrder.HandlingCostExcludingTax = (decimal?)order.PaymentMethodAdditionalFeeExclTax;
-                shippingEasyOrder.HandlingCostIncludingTax = (decimal?)order.PaymentMethodAdditionalFeeInclTax;
-                shippingEasyOrder.HandlingCostTax = (decimal?)(order.PaymentMethodAdditionalFeeInclTax - order.PaymentMethodAdditionalFeeExclTax);
+                shippingEasyOrder.DiscountAmount = order.OrderDiscount;
+                shippingEasyOrder.ShippingCostExcludingTax = order.OrderShippingExclTax;
+                shippingEasyOrder.ShippingCostIncludingTax = order.OrderShippingInclTax;
+                shippingEasyOrder.SubtotalExcludingTax = order.OrderSubtotalExclTax;
+                shippingEasyOrder.SubtotalIncludingTax = order.OrderSubtotalInclTax;
+                shippingEasyOrder.SubtotalTax = order.OrderSubtotalInclTax - order.OrderSubtotalExclTax;
+                shippingEasyOrder.TotalTax = order.OrderTax;
+                shippingEasyOrder.TotalExcludingTax = order.OrderTotal - order.OrderTax;
+                shippingEasyOrder.TotalIncludingTax = order.OrderTotal;
+                shippingEasyOrder.BaseShippingCost = order.OrderShippingExclTax;
+                shippingEasyOrder.ShippingCostTax = order.OrderShippingInclTax - order.OrderShippingExclTax;
+                shippingEasyOrder.BaseHandlingCost = order.PaymentMethodAdditionalFeeExclTax;
+                shippingEasyOrder.HandlingCostExcludingTax = order.PaymentMethodAdditionalFeeExclTax;
+                shippingEasyOrder.HandlingCostIncludingTax = order.PaymentMethodAdditionalFeeInclTax;
+                shippingEasyOrder.HandlingCostTax = order.PaymentMethodAdditionalFeeInclTax - order.PaymentMethodAdditionalFeeExclTax;
 
                 //已审核
                 shippingEasyOrder.OrderStatus = "awaiting_shipment";
