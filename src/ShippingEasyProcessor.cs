@@ -136,8 +136,8 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
             var task = await scheduleTaskService.GetTaskByTypeAsync("Plugin.Misc.ShippingEasy.ShippingEasyTask");
             if (task != null)
             {
-                var taskOld = await scheduleTaskService.GetTaskByTypeAsync(ShippingEasyDefaults.TaskType);
-                if (taskOld != null)
+                var currentTask = await scheduleTaskService.GetTaskByTypeAsync(ShippingEasyDefaults.TaskType);
+                if (currentTask != null)
                 {
                     await scheduleTaskService.DeleteTaskAsync(task);
                     return;

@@ -10,10 +10,10 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
         private readonly ILocalizationService _localizationService;
         private readonly ShippingEasySettings _shippingEasySettings;
 
-        public SystemWarningCreatedEventConsumer(ILocalizationService localizationService, ShippingEasySettings pluginSettings)
+        public SystemWarningCreatedEventConsumer(ILocalizationService localizationService, ShippingEasySettings shippingEasySettings)
         {
             _localizationService = localizationService;
-            _shippingEasySettings = pluginSettings;
+            _shippingEasySettings = shippingEasySettings;
         }
 
         /// <summary>

@@ -16,34 +16,34 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Controllers
 {
     public class ShippingEasyController : BasePublicController
     {
-        private readonly IShippingEasyService _shippingeasyService;
+        private readonly IShippingEasyService _shippingEasyService;
         private readonly IPluginService _pluginService;
         private readonly ILogger _logger;
-        private readonly ShippingEasySettings _ShippingEasySettings;
-        private bool IsDebugShowInfo;
+        private readonly ShippingEasySettings _shippingEasySettings;
+        private bool _showDebugInfo;
         private readonly ZENDATRALogger _fnslogger;
-        public ShippingEasyController(IShippingEasyService shippingeasyService,
+        public ShippingEasyController(IShippingEasyService shippingEasyService,
                                IPluginService pluginService,
                                ILogger logger,
                                ShippingEasySettings shippingEasySettings)
         {
 
-            _shippingeasyService = shippingeasyService;
+            _shippingEasyService = shippingEasyService;
             _pluginService = pluginService;
             _logger = logger;
-            _ShippingEasySettings = shippingEasySettings;
-            IsDebugShowInfo = _ShippingEasySettings.showDebugInfo;
-            _fnslogger = new ZENDATRALogger(IsDebugShowInfo);
+            _shippingEasySettings = shippingEasySettings;
+            _showDebugInfo = _shippingEasySettings.showDebugInfo;
+            _fnslogger = new ZENDATRALogger(_showDebugInfo);
         }
         private async Task LogMessageAsync(string message)
         {
-            if(IsDebugShowInfo)
+            if(_showDebugInfo)
                 if (_fnslogger != null)
                     await _fnslogger.LogMessageAsync(message);
         }
         public async Task<IActionResult> IPNHandler()
         {
-            if (!_ShippingEasySettings.Enabled)
+            if (!_shippingEasySettings.Enabled)
                 return Ok();
 
             var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(PluginLog.SystemName);
@@ -60,11 +60,11 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Controllers
                 }
                 string queryString = Request.QueryString.ToString();
 
-                string _apiSecret = _ShippingEasySettings.ApiSecret;
+                string apiSecret = _shippingEasySettings.ApiSecret;
                 string httpMethod = Request.Method;
                 string path = Request.Path;
 
-                if (IsDebugShowInfo)
+                if (_showDebugInfo)
                 {
                     StringBuilder sbDebug = new StringBuilder();
 
@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Controllers
 
                 if ((String.IsNullOrEmpty(requestBody)||String.IsNullOrEmpty(queryString)))
                 {
-                    if (IsDebugShowInfo)
+                    if (_showDebugInfo)
                     {
                         await LogMessageAsync("Not Shipping Call");
                     }                        
@@ -99,13 +99,13 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Controllers
                     queryString = queryString.Substring(1);
                 }
                 //' Create an authenticator with the given API secret key.
-                Authenticator authenticator = new Authenticator(_apiSecret);
+                Authenticator authenticator = new Authenticator(apiSecret);
 
                 // Returns true if the request is verified as being sent from ShippingEasy and false otherwise. The body and query strings
                 // are parameters obtained from your web framework based on the incoming request.
                 if (!authenticator.Verify(httpMethod, path, queryString, requestBody))
                 {
-                    if (IsDebugShowInfo)
+                    if (_showDebugInfo)
                     {
                         var queryparams = Regex.Matches(queryString, @"([^=&]+)=((['""])(.+?)\3|([^& ]+))")
                         .Cast<Match>().GroupBy(x => x.Groups[1].Value).ToDictionary(g => g.Key, g => g.Last().Groups[4].Success ? g.Last().Groups[4].Value : g.Last().Groups[5].Value);
@@ -114,11 +114,11 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Controllers
                         sbDebug.AppendLine("--------------------------------");
                         if (queryparams.ContainsKey("x-se-signature"))
                         {
-                            string ShippingEasyHash = queryparams["x-se-signature"];
+                            string shippingEasyHash = queryparams["x-se-signature"];
 
-                            var sign = new Signature(_apiSecret, httpMethod, path, queryparams, requestBody);
+                            var sign = new Signature(apiSecret, httpMethod, path, queryparams, requestBody);
 
-                            sbDebug.AppendLine("ShippingEasy Hash: " + ShippingEasyHash);
+                            sbDebug.AppendLine("ShippingEasy Hash: " + shippingEasyHash);
                             sbDebug.AppendLine("Generated Hash: " + sign.ToString());
                             sbDebug.AppendLine("--------------------------------");
                             sbDebug.AppendLine("ShippingEasy Value: " + sign.ToPlainTextString());
@@ -132,15 +132,15 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Controllers
             catch (Exception exc)
             {
                 await _logger.ErrorAsync("ShippingEasy verification failed.", exc);
-                if (IsDebugShowInfo)
+                if (_showDebugInfo)
                     await LogMessageAsync(string.Format("ShippingEasy verification failed. {0}", exc.Message));
                 return Ok();
             }
-            if (IsDebugShowInfo)
+            if (_showDebugInfo)
             {
                 await LogMessageAsync("ShippingEasy verification passed.");
             }
-            await _shippingeasyService.ShipmentNotificationAsync(requestBody);
+            await _shippingEasyService.ShipmentNotificationAsync(requestBody);
             return Ok();
         }
     }

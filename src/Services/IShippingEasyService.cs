@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
 
         Task<(bool success, string error)> CancelOrderAsync(Order order);
 
-        Task ShipmentNotificationAsync(string answer);
+        Task ShipmentNotificationAsync(string notificationBody);
 
         Task SyncAsync();
     }

@@ -324,8 +324,8 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             }
 
 
-            var sync = await _genericAttributeService.GetAttributeAsync<bool>(order, ShippingEasyDefaults.ORDER_UPLOADED);
-            if (sync == true)
+            var uploaded = await _genericAttributeService.GetAttributeAsync<bool>(order, ShippingEasyDefaults.ORDER_UPLOADED);
+            if (uploaded == true)
             {
                 return (false, "订单已经提交过。");
             }
@@ -391,13 +391,13 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             if (string.IsNullOrEmpty(baseUrl)) baseUrl = null;
 
             var isWeightResolved = true;
-            var poundWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync(ounceKeyWord);
-            if (poundWeight == null)
+            var ounceWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync(ounceKeyWord);
+            if (ounceWeight == null)
             {
                 isWeightResolved = false;
             }
-            var primaryWeight = await _measureService.GetMeasureWeightByIdAsync(_measureSettings.BaseWeightId);
-            if (primaryWeight == null)
+            var baseWeight = await _measureService.GetMeasureWeightByIdAsync(_measureSettings.BaseWeightId);
+            if (baseWeight == null)
             {
                 isWeightResolved = false;
             }
@@ -463,7 +463,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                     {
                         if (orderItem.ItemWeight != null)
                         {
-                            totalWeight = Math.Ceiling((orderItem.ItemWeight.Value / primaryWeight.Ratio) * poundWeight.Ratio);
+                            totalWeight = Math.Ceiling((orderItem.ItemWeight.Value / baseWeight.Ratio) * ounceWeight.Ratio);
                         }
                     }
 
@@ -724,12 +724,12 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
         /// <summary>
         /// 发货通知
         /// </summary>
-        public virtual async Task ShipmentNotificationAsync(string answerBody)
+        public virtual async Task ShipmentNotificationAsync(string notificationBody)
         {
 
             try
             {
-                var shipmentCallBack = JsonConvert.DeserializeObject<ShipmentNotificationCallback>(answerBody, Serialization.Settings);
+                var shipmentCallBack = JsonConvert.DeserializeObject<ShipmentNotificationCallback>(notificationBody, Serialization.Settings);
 
                 if (shipmentCallBack?.Shipment == null
                     || string.IsNullOrWhiteSpace(shipmentCallBack.Shipment.tracking_number)
@@ -923,8 +923,8 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             });
 
 
-            var se = await _settingService.LoadSettingAsync<ShippingEasySettings>(order.StoreId);
-            if (se.ReadCarrierFromShippingEasy)
+            var shippingEasySettings = await _settingService.LoadSettingAsync<ShippingEasySettings>(order.StoreId);
+            if (shippingEasySettings.ReadCarrierFromShippingEasy)
             {
                 if (this._showDebugInfo == true)
                 {
@@ -970,12 +970,12 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                 }
             }
 
-            var zeroAddNotificationPossible = true;
-            var daysToNotify = se.DaysPastCustomerNotification;
+            var notifyCustomer = true;
+            var daysToNotify = shippingEasySettings.DaysPastCustomerNotification;
             if (daysToNotify <= 0) daysToNotify = 7;
             if ((DateTime.UtcNow - order.CreatedOnUtc).TotalDays > daysToNotify)
             {
-                zeroAddNotificationPossible = false;
+                notifyCustomer = false;
             }
 
             if (order.ShippingStatus == ShippingStatus.NotYetShipped || order.ShippingStatus == ShippingStatus.PartiallyShipped)
@@ -985,10 +985,10 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                     await this.LogMessageAsync($"ShippingEasyService.AddDeliveryNodeAsync, {order.Id} , Ship.");
                 }
 
-                await _orderProcessingService.ShipAsync(newShipment, zeroAddNotificationPossible);
+                await _orderProcessingService.ShipAsync(newShipment, notifyCustomer);
             }
 
-            if (se.ChangeOrderStatusComplete)
+            if (shippingEasySettings.ChangeOrderStatusComplete)
             {
                 order = await _orderService.GetOrderByIdAsync(orderId);
                 if (order.ShippingStatus == ShippingStatus.Shipped)
@@ -1043,9 +1043,9 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             var totalTime = utcNow - shippingEasySettings.LastUpdated;
             if (totalTime.Days < 80 && totalTime.Days >= 0)
             {
-                var dbhour = new TimeSpan(-6, 0, 0);
+                var utcOffset = new TimeSpan(-6, 0, 0);
                 var dbSettingsUpdatedTime = shippingEasySettings.LastUpdated.AddDays(-10);
-                timeStamp = new DateTimeOffset(dbSettingsUpdatedTime.Year, dbSettingsUpdatedTime.Month, dbSettingsUpdatedTime.Day, dbSettingsUpdatedTime.Hour, dbSettingsUpdatedTime.Minute, 0, dbhour);
+                timeStamp = new DateTimeOffset(dbSettingsUpdatedTime.Year, dbSettingsUpdatedTime.Month, dbSettingsUpdatedTime.Day, dbSettingsUpdatedTime.Hour, dbSettingsUpdatedTime.Minute, 0, utcOffset);
             }
             if (string.IsNullOrEmpty(baseUrl)) baseUrl = null;
 
@@ -1139,7 +1139,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
                         }
 
                         shippingEasySettings.LastUpdated = utcNow;
-                        await _settingService.SaveSettingAsync(shippingEasySettings, steo => steo.LastUpdated, store.Id, true);
+                        await _settingService.SaveSettingAsync(shippingEasySettings, x => x.LastUpdated, store.Id, true);
                     }
 
                 } while (pageNumber > 0);
