@@ -48,7 +48,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
                 return;
             }
 
-            if (settings.SendOrderMethod == 0)
+            if (settings.SendOrderMethod == MethodUploadAdjustment.Manually)
             {
                 return;
             }
@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom
                 return;
             }
 
-            if (settings.SendOrderMethod == 0)
+            if (settings.SendOrderMethod == MethodUploadAdjustment.Manually)
             {
                 return;
             }
