@@ -43,12 +43,11 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Components
             if (order.ShippingMethod?.StartsWith(ShippingEasyDefaults.InStorePickup, StringComparison.InvariantCultureIgnoreCase) ?? false)
                 return Content(string.Empty);
 
-            var settings = await _settingService.LoadSettingAsync<MelveVo.Plugin.Misc.ShippingEasyCom.ShippingEasySettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<ShippingEasySettings>(order.StoreId);
             if (!settings.Enabled)
                 return Content(string.Empty);
 
-            var model = additionalData as OrderModel;
-            return View("~/Plugins/MelveVo.Plugin.Misc.ShippingEasyCom/Views/_ShippingEasy.cshtml", model);
+            return View("~/Plugins/MelveVo.Plugin.Misc.ShippingEasyCom/Views/_ShippingEasy.cshtml", orderModel);
         }
     }
 }

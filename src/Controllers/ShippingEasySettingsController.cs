@@ -146,9 +146,8 @@ public class ShippingEasySettingsController : BasePluginController
             ReadCarrierFromShippingEasy = shippingEasySettings.ReadCarrierFromShippingEasy,
             DaysPastCustomerNotification = shippingEasySettings.DaysPastCustomerNotification
         };
-        foreach (var item in (int[])Enum.GetValues(typeof(MethodUploadAdjustment)))
+        foreach (var methodUploadAdjustment in Enum.GetValues<MethodUploadAdjustment>())
         {
-            var methodUploadAdjustment = (MethodUploadAdjustment)item;
             model.AvailableSendOrderMethods.Add(new SelectListItem
             {
                 Text = await _localizationService.GetLocalizedEnumAsync(methodUploadAdjustment),
@@ -157,9 +156,8 @@ public class ShippingEasySettingsController : BasePluginController
             });
         }
 
-        foreach (var item in (int[])Enum.GetValues(typeof(ProductSkuKey)))
+        foreach (var exportSkuKey in Enum.GetValues<ProductSkuKey>())
         {
-            var exportSkuKey = (ProductSkuKey)item;
             model.AvailableExportSkuKeys.Add(new SelectListItem
             {
                 Text = CommonHelper.ConvertEnum(exportSkuKey.ToString()),
@@ -307,9 +305,7 @@ public class ShippingEasySettingsController : BasePluginController
             return Json(new { success = false, error = "The ShipEasy integration plugin is turned off" });
 
 
-        var tuple = await _shippingEasyService.SendOrderAsync(order);
-        var success = tuple.success;
-        var error = tuple.error;
+        var (success, error) = await _shippingEasyService.SendOrderAsync(order);
 
 
         if (success)
@@ -344,9 +340,7 @@ public class ShippingEasySettingsController : BasePluginController
             return Json(new { success = false, error = "The ShipEasy integration plugin is turned off" });
 
 
-        var tuple = await _shippingEasyService.CancelOrderAsync(order);
-        var success = tuple.success;
-        var error = tuple.error;
+        var (success, error) = await _shippingEasyService.CancelOrderAsync(order);
 
 
         if (success)

@@ -17,14 +17,13 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Extensions
         public static async Task<IList<GenericAttribute>> GetAttributesForKeyAsync(this IGenericAttributeService genericAttributeService, string keyGroup, string key)
         {
             if (string.IsNullOrEmpty(keyGroup))
-                return null; ;
+                return null;
             if (string.IsNullOrEmpty(key))
-                return null; ;
-            var _genericAttributeRepository = EngineContext.Current.Resolve<IRepository<GenericAttribute>>();
+                return null;
+            var genericAttributeRepository = EngineContext.Current.Resolve<IRepository<GenericAttribute>>();
 
-            var query = _genericAttributeRepository.Table.Where(c => c.Key == key && c.KeyGroup == keyGroup);
-            var query2 = await query.ToListAsync();
-            return query2;
+            var query = genericAttributeRepository.Table.Where(c => c.Key == key && c.KeyGroup == keyGroup);
+            return await query.ToListAsync();
         }
     }
 }

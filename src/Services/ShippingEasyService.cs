@@ -911,7 +911,7 @@ namespace MelveVo.Plugin.Misc.ShippingEasyCom.Services
             var noteText = $"Shipping details has been updated, the tracking number is {trackNumber}";
             if (shipment.shipment_cost != null)
             {
-                noteText += string.Format(", {0:N2} USD", (Convert.ToDecimal(shipment.shipment_cost / 100)));
+                noteText += string.Format(", {0:N2} USD", shipment.shipment_cost.Value / 100);
             }
 
             await _orderService.InsertOrderNoteAsync(new OrderNote
